@@ -3,7 +3,8 @@
 // that Galsara.Wellenor sends in Simulation mode, as Wellenor writes and reads them.
 //
 // Start arguments give the inputs, named after Wellenor.AIN: AIN0=0.50,0.48,0.20 gives AIN0's
-// volts, one value a reading, repeated after the last. An input not given reads 0 V.
+// volts, one value a reading, repeated after the last. An input not given reads 0 V. DIN=hh is
+// the mask of digital pins that outside inputs hold low, and COUNT=n the counter's value.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -24,19 +25,36 @@ namespace Simulator
 		Dictionary<int, double[]> inputs = new Dictionary<int, double[]>();
 		Dictionary<int, int> next = new Dictionary<int, int>();
 		TcpListener listener;
-		int port = 0xFF;
-		// The converter's power-up settings: 2.5 V full scale, gain 1, unipolar.
-		int adcon0 = 0x30;
-		int adcon1 = 0x41;
+		int port, adcon0, adcon1;
+		int din;
+		int count;
 
 		public Module(string[] args)
 		{
 			foreach(string arg in args)
 			{
 				string[] parts = arg.Split('=');
-				Wellenor.AIN pin = (Wellenor.AIN)Enum.Parse(typeof(Wellenor.AIN), parts[0], true);
-				inputs[(int)pin] = Array.ConvertAll(parts[1].Split(','), v => double.Parse(v, CultureInfo.InvariantCulture));
+				if(parts[0] == "DIN")
+					din = Hex(parts[1]);
+				else if(parts[0] == "COUNT")
+					count = int.Parse(parts[1]);
+				else
+				{
+					Wellenor.AIN pin = (Wellenor.AIN)Enum.Parse(typeof(Wellenor.AIN), parts[0], true);
+					inputs[(int)pin] = Array.ConvertAll(parts[1].Split(','), v => double.Parse(v, CultureInfo.InvariantCulture));
+				}
 			}
+			PowerUp();
+		}
+
+		/// <summary>
+		/// Port FF, and the converter at 2.5 V full scale, gain 1, unipolar.
+		/// </summary>
+		void PowerUp()
+		{
+			port = 0xFF;
+			adcon0 = 0x30;
+			adcon1 = 0x41;
 		}
 
 		public static void Main(string[] args)
@@ -68,9 +86,9 @@ namespace Simulator
 					new Thread(() => Serve(client)) { IsBackground = true }.Start();
 				}
 			}
-			catch(SocketException)
+			catch(Exception e) when (e is SocketException || e is InvalidOperationException)
 			{
-				// Stop ends the listening.
+				// Stop ends the listening, within AcceptTcpClient or between two calls of it.
 			}
 		}
 
@@ -117,6 +135,21 @@ namespace Simulator
 					data = HwId;
 					did = "hardware id";
 				}
+				else if(body == "d")
+				{
+					data = (port & ~din & 0xFF).ToString("X2");
+					did = "port read " + Convert.ToString(Hex(data), 2).PadLeft(8, '0');
+				}
+				else if(body == "h")
+				{
+					data = count.ToString("X");
+					did = "counter " + count;
+				}
+				else if(body == "R")
+				{
+					PowerUp();
+					did = "reset";
+				}
 				else if(body.Length == 3 && body[0] == 'D')
 				{
 					port = Hex(body.Substring(1));
@@ -128,6 +161,37 @@ namespace Simulator
 					double volts = Volts(pins >> 4) - Volts(pins & 0x0F);
 					data = Code(volts, 24).ToString("X6");
 					did = string.Format(CultureInfo.InvariantCulture, "{0:0.######} V", volts);
+				}
+				else if(body.Length == 7 && body[0] == 'v')
+				{
+					int pins = Hex(body.Substring(1, 2));
+					int samples = Hex(body.Substring(3));
+					StringBuilder wave = new StringBuilder();
+					for(int i = 0; i < samples; i++)
+						wave.Append(Code(Volts(pins >> 4) - Volts(pins & 0x0F), 16).ToString("X4"));
+					data = wave.ToString();
+					did = samples + " samples";
+				}
+				else if(body.Length == 15 && body.StartsWith("03F"))
+				{
+					adcon0 = Hex(body.Substring(5, 2));
+					adcon1 = Hex(body.Substring(7, 2));
+					did = string.Format(CultureInfo.InvariantCulture, "converter gain {0}, full scale {1} V, {2}", 1 << (adcon0 & 0x07),
+					                    1.25 * (((adcon0 >> 4) & 1) + 1), (adcon1 & 0x40) != 0 ? "unipolar" : "bipolar");
+				}
+				else if(body.Length == 5 && body.StartsWith("E01"))
+				{
+					did = "analog output level " + body.Substring(3);
+				}
+				else if(body.Length == 11 && body.StartsWith("EF0"))
+				{
+					did = string.Format("PWM TurnOn {0} TurnOff {1}", Hex(body.Substring(3, 4)), Hex(body.Substring(7)));
+				}
+				else if(body.Length == 7 && body.StartsWith("130") || body.Length == 11 && body.StartsWith("133"))
+				{
+					did = string.Format("counter MSInt {0} mode {1}", Hex(body.Substring(3, 2)), Hex(body.Substring(5, 2)));
+					if(body.Length == 11)
+						did += " SetCount " + Hex(body.Substring(7));
 				}
 				else
 				{
