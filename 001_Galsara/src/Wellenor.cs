@@ -513,8 +513,12 @@ namespace Galsara
 			string retstr, buffer;
 			buffer = ">" + util1.checksum("03F" + _ODAC.ToString("X2") + _ADCON0.ToString("X2") + _ADCON1.ToString("X2") + _Decimation.ToString("X4") + _ACLK.ToString("X2"));
 			retstr = _TransactCommand(buffer);
-			// This returns true whatever the module replies.
-			return true;
+			if(retstr.Substring(0,1)=="A")
+			{
+				return true;
+			}
+			else
+				return false;
 		}
 		
 		/// <summary>

@@ -39,6 +39,10 @@ namespace Galsara.Tests
 				daq.ConfigAnalogAdvance(Wellenor.POLARITY.Unipolar, Wellenor.FILTER.Auto, Wellenor.CALIBRATION.No_Cal, false,
 				                        Wellenor.REF.Internal, Wellenor.VREF.V1_25, false, Wellenor.PGA.G2, 16, 2033, 0);
 				Assert.Equal(0.3, daq.ReadAnalog(Wellenor.AIN.AIN1, Wellenor.AIN.AIN2), Step);
+
+				// A decimation past its four hex digits makes a frame that the module refuses.
+				Assert.False(daq.ConfigAnalogAdvance(Wellenor.POLARITY.Unipolar, Wellenor.FILTER.Auto, Wellenor.CALIBRATION.No_Cal, false,
+				                                     Wellenor.REF.Internal, Wellenor.VREF.V1_25, false, Wellenor.PGA.G2, 16, 0x10000, 0));
 			});
 		}
 
