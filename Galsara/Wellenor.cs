@@ -229,9 +229,7 @@ namespace Galsara
 				retstr = _TransactCommand(">i??");
 				if(retstr.IndexOf("GALSARA") != -1)
 				{
-					string HwId;
-					util1.checksum_OK(retstr, out HwId);
-					_HwId = HwId;
+					util1.checksum_OK(retstr, out _HwId);
 					return true;
 				}
 				else
@@ -264,9 +262,7 @@ namespace Galsara
 				retstr = _TransactCommand(">i??");
 				if(retstr.IndexOf("GALSARA") != -1)
 				{
-					string HwId;
-					util1.checksum_OK(retstr, out HwId);
-					_HwId = HwId;
+					util1.checksum_OK(retstr, out _HwId);
 					return true;
 				}
 				else
@@ -280,7 +276,7 @@ namespace Galsara
 				}
 				else
 				{
-					string buffer, HwId;
+					string buffer;
 					_CommPort = Comm_Port;
 					e300 = new SerialPort(Comm_Port,115200,System.IO.Ports.Parity.None,8,System.IO.Ports.StopBits.One);
 					e300.ReadTimeout = 3000;
@@ -292,8 +288,7 @@ namespace Galsara
 					buffer = ">" + util1.checksum("i");
 					e300.WriteLine(buffer);
 					buffer = e300.ReadLine();
-					util1.checksum_OK(buffer, out HwId);
-					_HwId = HwId;
+					util1.checksum_OK(buffer, out _HwId);
 				}
 			return _CommOpen;
 			}
@@ -344,9 +339,7 @@ namespace Galsara
 				//if correct response then we found the Device
 				if(buffer.IndexOf("GALSARA") != -1)
 				{
-					string HwId;
-					util1.checksum_OK(buffer, out HwId);
-					_HwId = HwId;
+					util1.checksum_OK(buffer, out _HwId);
 					_CommPort = port;
 					return_value = true;
 					break;
@@ -436,7 +429,7 @@ namespace Galsara
 			// log2(8.33) = 3.06 truncates to 3, giving G8 with a 0.3125 V span. Only limits above
 			// about 0.0098 V keep the gain within the three PGA bits 0..7.
 			int _gain = (int)Math.Log(2.5/InputLimit,2);
-			_ADCON0 = (_ADCON0 & 0xF8) | (int)_gain;
+			_ADCON0 = (_ADCON0 & 0xF8) | _gain;
 			_Gain = (PGA)_gain;
 			_ADCON1 = (_ADCON1 & 0xBF) | ((int)Polarity<<6);
 			_Polarity = Polarity;
@@ -456,8 +449,7 @@ namespace Galsara
 				_ACLK++;
 				_Decimation = (int)(345606.25/((_ACLK+1) * SampleFreq));
 			}
-			bool err = ConfigAnalogAdvance();
-			return err;
+			return ConfigAnalogAdvance();
 		}
 		
 		/// <summary>
@@ -478,7 +470,7 @@ namespace Galsara
 			_ADCON1 = (_ADCON1 & 0xBF) | ((int)Polarity<<6);
 			_Polarity = Polarity;
 			_ADCON1 = (_ADCON1 & 0xCF) | ((int)Filter<<4);
-			_ADCON1 = (_ADCON1 & 0xF8) | ((int)Calibration - 0);
+			_ADCON1 = (_ADCON1 & 0xF8) | (int)Calibration;
 			int _flag;
 			if(BOD)
 				_flag = 0x01;
@@ -495,14 +487,13 @@ namespace Galsara
 			else
 				_flag = 0x00;
 			_ADCON0 = (_ADCON0 & 0xF7) | _flag <<3;
-			_ADCON0 = (_ADCON0 & 0xF8) | ((int)Gain - 0);
+			_ADCON0 = (_ADCON0 & 0xF8) | (int)Gain;
 			_Gain = Gain;
 			_ACLK = ACLK;
 			_Decimation = Decimation;
 			_ODAC = ODAC;
 				
-			bool err = ConfigAnalogAdvance();
-			return err;
+			return ConfigAnalogAdvance();
 		}
 		
 		/// <summary>
@@ -740,7 +731,7 @@ namespace Galsara
 			string data;
 			if(util1.checksum_OK(retstr,out data))
 			{
-				_Counter = (int)int.Parse(data,System.Globalization.NumberStyles.HexNumber);
+				_Counter = int.Parse(data,System.Globalization.NumberStyles.HexNumber);
  				// Period is (MSInt+1)/count*1000, so MSInt 100 and count 50 give 2020. A count of
  				// 0 gives Infinity rather than an exception.
  				Period = (double)(_MSINT+1) / _Counter * 1000;
@@ -778,9 +769,9 @@ namespace Galsara
 			data <<= address;
 			int OutValue;
 			if(state)
-				OutValue = (int)(_DIO | data);
+				OutValue = _DIO | data;
 			else 
-				OutValue = (int)(_DIO & (data^0xFF)); //clear the bit
+				OutValue = _DIO & (data^0xFF); //clear the bit
 			return WriteDigitalPort(OutValue);
 		}
 
