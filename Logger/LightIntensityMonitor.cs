@@ -76,25 +76,25 @@ namespace Logger
         static void Main(string[] args)
         {
             
-            Wellenor dis = new Wellenor();
-            dis.Simulation = false;
+            Wellenor DAQ = new Wellenor();
+            DAQ.Simulation = false;
             // Real hardware is tried first; only if that fails is the simulator opened.
-            if (dis.Open() == false)
+            if (DAQ.Open() == false)
             {
-                dis.Simulation = true;
-                if (dis.Open() == false)
+                DAQ.Simulation = true;
+                if (DAQ.Open() == false)
                 {
                     System.Console.WriteLine("DAQ Module NOT Found, Please check connections");
                     System.Console.WriteLine("If using Simulator, run Simulator first");
                 }
-                else { Measure(dis);
+                else { Measure(DAQ);
                 }
 
 
             }
             else
             {
-                Measure(dis);
+                Measure(DAQ);
             }
 
           
